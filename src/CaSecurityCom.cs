@@ -19,6 +19,7 @@ namespace Talvedex.Security
         private const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001;
         private const int INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002;
         private const int S_OK = 0;
+        private const int E_FAIL = unchecked((int)0x80004005);
 
         [ComVisible(false)]
         public delegate void MyFirstEventHandler(string args);
@@ -192,14 +193,18 @@ namespace Talvedex.Security
         public int GetInterfaceSafetyOptions(ref Guid riid, out int pdwSupportedOptions,
                                              out int pdwEnabledOptions)
         {
-            pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA;
-            pdwEnabledOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA;
+            // The methods read local files and sign with the user's private key,
+            // so the control is not safe for untrusted callers.
+            pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_DATA;
+            pdwEnabledOptions = INTERFACESAFE_FOR_UNTRUSTED_DATA;
             return S_OK;
         }
 
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask,
                                              int dwEnabledOptions)
         {
+            if ((dwOptionSetMask & dwEnabledOptions & ~INTERFACESAFE_FOR_UNTRUSTED_DATA) != 0)
+                return E_FAIL;
             return S_OK;
         }
 

@@ -118,13 +118,15 @@ namespace Talvedex.Security.Tests
         }
 
         [Fact]
-        public void GetInterfaceSafetyOptionsSupportsAndEnablesBothFlags()
+        public void InterfaceSafetyRefusesUntrustedCallers()
         {
             Guid riid = Guid.Empty;
             int supported, enabled;
             Assert.Equal(0, com.GetInterfaceSafetyOptions(ref riid, out supported, out enabled));
-            Assert.Equal(3, supported);
-            Assert.Equal(3, enabled);
+            Assert.Equal(2, supported);
+            Assert.Equal(2, enabled);
+            Assert.NotEqual(0, com.SetInterfaceSafetyOptions(ref riid, 1, 1));
+            Assert.Equal(0, com.SetInterfaceSafetyOptions(ref riid, 2, 2));
         }
 
         [Fact]
