@@ -13,7 +13,7 @@ using System.IO.Compression;
 namespace Talvedex.Security
 {
     [ComVisible(true), ClassInterface(ClassInterfaceType.None), Guid("9835958A-DF02-4CE6-98AB-B987D8D4E607"), ComSourceInterfaces(typeof(IComEvents))]
-    public class CaSecurityCom : IComOjbect, IObjectSafety
+    public class CaSecurityCom : IComObject, IObjectSafety
     {
 
         private const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001;

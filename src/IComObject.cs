@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Talvedex.Security
 {
     [ComVisible(true), Guid("FE667A0B-EAFA-4545-8015-51657765502D")]
-    public interface IComOjbect
+    public interface IComObject
     {
         [DispId(268435457)]
         String SignEncryptXmlFile(string xmlfile, string sender_serial, string receive_serial);
