@@ -39,12 +39,12 @@ namespace Talvedex.Security
             XmlDocument _xml_file = new XmlDocument();
             X509Certificate2 _sender_X509Certificat = null;
             X509Certificate2 _receiver_X509Certificat = null;
-            String _rs_data = "";
+            String _zip_data = "";
 
-            _rs_data = compressFileBase64(file);
+            _zip_data = compressFileBase64(file);
 
             XmlElement root = _xml_file.CreateElement("zipdata");
-            XmlText text = _xml_file.CreateTextNode(_rs_data);
+            XmlText text = _xml_file.CreateTextNode(_zip_data);
 
             _xml_file.AppendChild(root);
             root.AppendChild(text);
@@ -344,33 +344,33 @@ namespace Talvedex.Security
 
                 byte[] encryptedElement = eXml.EncryptData(elementToEncrypt, rm, false);
 
-                EncryptedData encreyptedData = new EncryptedData();
-                encreyptedData.Type = EncryptedXml.XmlEncElementUrl;
-                encreyptedData.Id = _id;
-                encreyptedData.EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncAES256Url);
+                EncryptedData encryptedData = new EncryptedData();
+                encryptedData.Type = EncryptedXml.XmlEncElementUrl;
+                encryptedData.Id = _id;
+                encryptedData.EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncAES256Url);
 
                 EncryptedKey encryptedKey = new EncryptedKey();
                 byte[] encryptedKeyText = EncryptedXml.EncryptKey(rm.Key, _provider, false);
                 encryptedKey.CipherData = new CipherData(encryptedKeyText);
                 encryptedKey.EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url);
 
-                DataReference dataReferenceList = new DataReference();
+                DataReference dataReference = new DataReference();
 
 
-                dataReferenceList.Uri = "#" + _id;
-                encryptedKey.AddReference(dataReferenceList);
+                dataReference.Uri = "#" + _id;
+                encryptedKey.AddReference(dataReference);
 
-                encreyptedData.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
+                encryptedData.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
 
 
 
-                KeyInfoName keyInfoname = new KeyInfoName();
-                keyInfoname.Value = certificate.GetSerialNumberString();
-                encryptedKey.KeyInfo.AddClause(keyInfoname);
+                KeyInfoName keyInfoName = new KeyInfoName();
+                keyInfoName.Value = certificate.GetSerialNumberString();
+                encryptedKey.KeyInfo.AddClause(keyInfoName);
 
-                encreyptedData.CipherData.CipherValue = encryptedElement;
+                encryptedData.CipherData.CipherValue = encryptedElement;
 
-                EncryptedXml.ReplaceElement(elementToEncrypt, encreyptedData, false);
+                EncryptedXml.ReplaceElement(elementToEncrypt, encryptedData, false);
             }
             catch (Exception e)
             {
