@@ -72,9 +72,7 @@ namespace Talvedex.Security
 
             EncryptXml(_xml_file, _receiver_X509Certificat);
 
-            string _x = compressStringBase64(System.Text.Encoding.Default.GetBytes(_xml_file.OuterXml));
-
-            return _x;
+            return compressStringBase64(Encoding.Default.GetBytes(_xml_file.OuterXml));
         }
 
         public string SignEncryptXmlData(string xmldata, string sender_serial, string receiver_serial)
@@ -105,9 +103,7 @@ namespace Talvedex.Security
             // Encrypt the document element for the receiver.
             EncryptXml(_xml_file, _receiver_X509Certificat);
 
-            string _x = compressStringBase64(System.Text.Encoding.Default.GetBytes(_xml_file.OuterXml));
-
-            return _x;
+            return compressStringBase64(Encoding.Default.GetBytes(_xml_file.OuterXml));
         }
         public string SignEncryptXmlWs(string xmldata, string sender_serial, string receiver_serial)
         {
@@ -137,9 +133,7 @@ namespace Talvedex.Security
             // Encrypt the document element for the receiver.
             EncryptXml(_xml_file, _receiver_X509Certificat);
 
-            string _x = compressStringBase64(System.Text.Encoding.Default.GetBytes(_xml_file.OuterXml));
-
-            return _x;
+            return compressStringBase64(Encoding.Default.GetBytes(_xml_file.OuterXml));
         }
         public byte[] decompress(string encodedData)
         {
@@ -312,7 +306,7 @@ namespace Talvedex.Security
             const String _id = "EncryptionID";
 
             // PublicKey
-            System.Security.Cryptography.RSACryptoServiceProvider _provider = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
+            RSACryptoServiceProvider _provider = (RSACryptoServiceProvider)certificate.PublicKey.Key;
 
             // Take the document element of the XmlDocument
             // object as the element to encrypt.
@@ -340,7 +334,7 @@ namespace Talvedex.Security
                 // and use it to encrypt the XmlElement with the 
                 // symmetric key.
 
-                System.Security.Cryptography.Xml.EncryptedXml eXml = new System.Security.Cryptography.Xml.EncryptedXml();
+                EncryptedXml eXml = new EncryptedXml();
 
                 byte[] encryptedElement = eXml.EncryptData(elementToEncrypt, rm, false);
 
