@@ -265,9 +265,9 @@ namespace Talvedex.Security
             {
                 signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
             }
-            else if (csp.SignatureAlgorithm.Equals("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256"))
+            else if (csp.SignatureAlgorithm.Equals(SignedXml.XmlDsigRSASHA256Url))
             {
-                signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+                signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
             }
 
             // Create a reference to be signed.
